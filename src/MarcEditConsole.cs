@@ -44,6 +44,7 @@ namespace cmarcedit
         [STAThread]
         static void Main(string[] args)
         {
+            Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
             // This is the default number of records per output file for -split. The -records
             // switch overrides it.
             int recordcount = 1000;
@@ -892,7 +893,7 @@ namespace cmarcedit
                 sInfo.Arguments = "/task " + QuoteArgument(sTask) + " " + QuoteArgument(sSource) + " " + QuoteArgument(sDest) + " " + QuoteArgument(tempFile);
                 // The executable is looked up in the current working directory, not the folder
                 // this tool runs from.
-                sInfo.FileName =  "\"" + System.IO.Directory.GetCurrentDirectory() + Path.DirectorySeparatorChar.ToString() + "MarcEdit.exe\"";
+                sInfo.FileName =  System.IO.Directory.GetCurrentDirectory() + Path.DirectorySeparatorChar.ToString() + "MarcEdit.exe";
 
                 Console.WriteLine(sInfo.FileName);
                 Console.WriteLine(sInfo.Arguments);

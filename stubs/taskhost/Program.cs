@@ -25,7 +25,7 @@ namespace taskhost
             string[][] edits = File.ReadAllLines(sTask).Select(l => (l + "\t").Split('\t')).Where(e => e[0].Length > 0).ToArray();
             mengine60.mengine60 engine = new mengine60.mengine60();
             bool binary = File.ReadAllBytes(sSource).Take(5).Count(b => b >= '0' && b <= '9') == 5;
-            string text = sSource, edited = Path.GetTempFileName();
+            string text = sSource;
             if (binary)
             {
                 text = Path.GetTempFileName();
@@ -45,13 +45,12 @@ namespace taskhost
                     lines[i] = lines[i].Replace(edit[0], edit[1]);
                 }
             }
-            File.WriteAllLines(binary ? edited : sDest, lines);
+            File.WriteAllLines(binary ? text : sDest, lines);
             if (binary)
             {
-                engine.ReadMnemonic(ref edited, ref sDest, out int err);
+                engine.ReadMnemonic(ref text, ref sDest, out int err);
                 File.Delete(text);
             }
-            File.Delete(edited);
             File.WriteAllText(sReport, lines.Count(l => l.StartsWith("=LDR")) + " records read, " + replaced + " replacements made.");
             return 0;
         }

@@ -21,7 +21,7 @@ namespace cmarcedit
             // zero character fails the digit test, so the result is false rather than an
             // exception.
             char[] cArr = new char[1024];
-            Stream file = new FileStream(sSource, FileMode.Open);
+            Stream file = new FileStream(sSource, FileMode.Open, FileAccess.Read);
             StreamReader reader = new StreamReader(file,Encoding.GetEncoding(1252));
             reader.Read(cArr, 0, 1024);
             reader.Close();
@@ -1024,6 +1024,20 @@ namespace cmarcedit
                 // characters through the requested conversion.
                 if (IsMARC(sSource))
                 {
+                    // The flags are remapped as in the break mode.
+                    switch (iEncoding)
+                    {
+                        case 4:
+                            iEncoding = 4;
+                            break;
+                        case 3:
+                            iEncoding = 5;
+                            break;
+                        default:
+                            iEncoding = 1;
+                            break;
+                    }
+
                     retVal = objW.ReadMarc(ref sSource, ref sSaveFile, out iRecs, iEncoding);
                     if (retVal > 0)
                     {
@@ -1044,6 +1058,20 @@ namespace cmarcedit
                 }
                 else
                 {
+                    // The flags are remapped as in the make mode.
+                    switch (iEncoding)
+                    {
+                        case 4:
+                            iEncoding = 2;
+                            break;
+                        case 3:
+                            iEncoding = 3;
+                            break;
+                        default:
+                            iEncoding = 1;
+                            break;
+                    }
+
                     retVal = objW.ReadMnemonic(ref sSource, ref sDest, out iRecs, iEncoding);
                     if (retVal > 0)
                     {

@@ -148,10 +148,10 @@ namespace mengine60
             return Leader.Concat(directory.ToArray()).Append(FieldTerminator).Concat(data.ToArray()).Append(RecordTerminator).ToArray();
         }
 
-        /// <summary>Writes the record as mnemonic text. Unless raw, '$', '{' and '}' in the data
+        /// <summary>Writes the record as mnemonic text. '$', '{' and '}' in the data
         /// are written as {dollar}, {lcub} and {rcub}, and control bytes (and, in a record that is
         /// not UTF-8, every byte outside ASCII) as {xHH}.</summary>
-        public void WriteMnemonic(Stream o, bool raw)
+        public void WriteMnemonic(Stream o)
         {
             if (Note != null)
             {
@@ -159,7 +159,7 @@ namespace mengine60
                 return;
             }
             ToBinary();
-            WriteLine(o, "LDR", Leader, 0, raw);
+            WriteLine(o, "LDR", Leader, 0);
             foreach (MarcField f in Fields)
             {
                 int skip = 0;
@@ -169,18 +169,18 @@ namespace mengine60
                     skip = Math.Min(2, f.Data.Length);
                     tag += Encoding.ASCII.GetString(f.Data, 0, skip).PadRight(2).Replace(' ', '\\');
                 }
-                WriteLine(o, tag, f.Data, skip, raw);
+                WriteLine(o, tag, f.Data, skip);
             }
             o.Write(Encoding.ASCII.GetBytes(Environment.NewLine));
         }
 
-        void WriteLine(Stream o, string tag, byte[] data, int from, bool raw)
+        void WriteLine(Stream o, string tag, byte[] data, int from)
         {
             o.Write(Encoding.ASCII.GetBytes("=" + tag.Insert(3, "  ")));
             for (int i = from; i < data.Length; i++)
             {
                 byte c = data[i];
-                string escape = c == SubfieldDelimiter ? "$" : raw ? null
+                string escape = c == SubfieldDelimiter ? "$"
                     : c == '$' ? "{dollar}" : c == '{' ? "{lcub}" : c == '}' ? "{rcub}"
                     : c < 0x20 || c == 0x7F || (c >= 0x80 && !IsUtf8) ? "{x" + c.ToString("X2") + "}" : null;
                 if (escape == null)

@@ -84,7 +84,7 @@ namespace meedit60
             }
             using (FileStream o = File.Create(sDest))
             {
-                records.ForEach(r => r.WriteMnemonic(o, false));
+                records.ForEach(r => r.WriteMnemonic(o));
             }
             return sDest;
         }

@@ -74,8 +74,8 @@ namespace mengine60
             return err > 0 ? null : MarcRecord.ReadMnemonic(File.ReadAllBytes(sSource));
         }
 
-        /// <summary>Breaks binary records into mnemonic text. enc 4 converts to UTF-8, 5 and 3 to
-        /// MARC-8, 2 writes the data raw, 1 neither. Returns the number of records written.</summary>
+        /// <summary>Breaks binary records into mnemonic text. enc 4 converts to UTF-8, 5 to MARC-8,
+        /// 1 neither. Returns the number of records written.</summary>
         public int ReadMarc(ref string sSource, ref string sDest, out int err, int enc)
         {
             List<MarcRecord> records = Load(sSource, out err);
@@ -87,18 +87,18 @@ namespace mengine60
             {
                 foreach (MarcRecord rec in records)
                 {
-                    if (enc == 4 || enc == 5 || enc == 3)
+                    if (enc == 4 || enc == 5)
                     {
                         rec.Recode(enc == 4, UserDefined_Encoding);
                     }
-                    rec.WriteMnemonic(o, enc == 2);
+                    rec.WriteMnemonic(o);
                 }
             }
             return records.Count(r => r.Note == null);
         }
 
-        /// <summary>Makes binary records from mnemonic text. enc 2 and 4 convert to UTF-8, 3 to
-        /// MARC-8, 1 neither. Returns the number of records.</summary>
+        /// <summary>Makes binary records from mnemonic text. enc 2 converts to UTF-8, 3 to MARC-8,
+        /// 1 neither. Returns the number of records.</summary>
         public int ReadMnemonic(ref string sSource, ref string sDest, out int err, int enc = 1)
         {
             List<MarcRecord> records = LoadMnemonic(sSource, out err);
@@ -106,7 +106,7 @@ namespace mengine60
             {
                 return 0;
             }
-            Save(records, sDest, enc == 2 || enc == 4, enc == 3);
+            Save(records, sDest, enc == 2, enc == 3);
             return records.Count;
         }
 

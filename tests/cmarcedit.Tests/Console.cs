@@ -1,4 +1,5 @@
 using System;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -161,13 +162,33 @@ namespace cmarcedit.Tests
         [Fact]
         public void CharacterConvertsBinaryAndMnemonicSources()
         {
-            string src = Write("in.mrc", Dupont);
-            Assert.Contains("Records have been processed.", Run("-s", src, "-d", P("utf8.mrc"), "-character", "-utf8"));
-            Assert.Contains("Cafe\u0301", Encoding.UTF8.GetString(File.ReadAllBytes(P("utf8.mrc"))));
+            byte[] marc8 = Dupont.Concat(Twain).ToArray();
+            string src = Write("in.mrc", Dupont, Twain);
+            // A source that can't be opened for writing, even by root.
+            Process.Start("chattr", new[] { "+i", src }).WaitForExit();
+            try
+            {
+                Assert.Contains("Records have been processed.", Run("-s", src, "-d", P("utf8.mrc"), "-character", "-utf8"));
+                Assert.Contains("Cafe\u0301", Encoding.UTF8.GetString(File.ReadAllBytes(P("utf8.mrc"))));
+                Run("-s", src, "-d", P("raw.mrc"), "-character", "-raw");
+                Assert.Equal(marc8, File.ReadAllBytes(P("raw.mrc")));
+            }
+            finally
+            {
+                Process.Start("chattr", new[] { "-i", src }).WaitForExit();
+            }
+            byte[] utf8 = File.ReadAllBytes(P("utf8.mrc"));
+            Run("-s", P("utf8.mrc"), "-d", P("marc8.mrc"), "-character", "-marc8");
+            Assert.Equal(marc8, File.ReadAllBytes(P("marc8.mrc")));
 
+            Run("-s", src, "-d", P("in.mrk"), "-break");
+            Run("-s", P("in.mrk"), "-d", P("utf8.mrc"), "-character", "-utf8");
+            Assert.Equal(utf8, File.ReadAllBytes(P("utf8.mrc")));
+            Run("-s", P("in.mrk"), "-d", P("raw.mrc"), "-character", "-raw");
+            Assert.Equal(marc8, File.ReadAllBytes(P("raw.mrc")));
             Run("-s", P("utf8.mrc"), "-d", P("utf8.mrk"), "-break");
             Run("-s", P("utf8.mrk"), "-d", P("marc8.mrc"), "-character", "-marc8");
-            Assert.Equal(Dupont, File.ReadAllBytes(P("marc8.mrc")));
+            Assert.Equal(marc8, File.ReadAllBytes(P("marc8.mrc")));
         }
 
         [Fact]

@@ -612,11 +612,12 @@ namespace cmarcedit
                     string sCurrentFile = "";
                     iRetVal = 0;
 
-                    // A missing source folder sets retVal to -1, but processing continues into the
-                    // folder creation below.
+                    // A missing source folder ends the program silently, as in the XML to MARC
+                    // batch branch.
                     if (!System.IO.Directory.Exists(sSource))
                     {
                         retVal = -1;                     
+                        return;
                     }
 
                     //Create the output folder if it does not exist
@@ -722,8 +723,7 @@ namespace cmarcedit
                     string[] sFilter = sDest.Split(';');
 
                     iRetVal = 0;
-                    // Unlike the XML batch branch, a missing folder here ends the program
-                    // silently.
+                    // A missing folder ends the program silently.
                     if (!System.IO.Directory.Exists(sSource))
                     {
                         retVal = -1;                        
@@ -1016,6 +1016,7 @@ namespace cmarcedit
                 if (sSource == sDest)
                 {
                     Console.WriteLine("The Source file and Destination file cannot be identical.");
+                    File.Delete(sSaveFile);
                     return;
                 }
 
@@ -1082,6 +1083,7 @@ namespace cmarcedit
                         Console.WriteLine("Error processing the data file.");
                     }
                 }
+                File.Delete(sSaveFile);
             }
             else if (sMode == "buildlinks")
             {
@@ -1183,10 +1185,11 @@ namespace cmarcedit
                  // writes to a temporary file that is converted afterward.
                  string temp_file = sDest;
                  bool isMARC = false;
+                 string newData = "";
                  if (IsMARC(sSource))
                  {
                      isMARC = true;
-                     string newData = System.IO.Path.GetTempFileName();
+                     newData = System.IO.Path.GetTempFileName();
                      temp_file = System.IO.Path.GetTempFileName();
                      int iErrors = 0;
                      // Code 4 is passed directly here without the remapping used by the break
@@ -1249,6 +1252,7 @@ namespace cmarcedit
                          //Convert back to mrc
                          int vError = 0;
                          retVal = objLinkEngine.ReadMnemonic(ref temp_file, ref sDest, out vError);                       
+                         File.Delete(temp_file);
                      }
                      else
                      {
@@ -1263,6 +1267,7 @@ namespace cmarcedit
                          }
 
                      }
+                     File.Delete(newData);
 
                  }
                  else
@@ -1345,7 +1350,7 @@ namespace cmarcedit
         /// </summary>
         private static string AppPath()
         {
-            string path = System.IO.Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().CodeBase);
+            string path = System.IO.Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().Location);
             if (!path.EndsWith(Path.DirectorySeparatorChar.ToString()))
             {
                 path += Path.DirectorySeparatorChar;

@@ -62,7 +62,6 @@ namespace cmarcedit
             string sMode = "";
             string sLinking = "";
             string sHeader = "***************************************************************\n* MarcEdit 6.2 Console Application                         \n* By Jordan Hale                                                \n* email: author@mail.example\t\t\t\t\t\t\n* Modified: " + sVersion + "                                \n***************************************************************\n";
-            int iEncoding = 0;
             DateTime dStart;
             DateTime dEnd;
             TimeSpan sTime;
@@ -78,7 +77,7 @@ namespace cmarcedit
             // These are the working encoding flags: 1 is the default, 2 is -raw, 3 is -marc8 and 4
             // is -utf8. Each mode below remaps them to the codes its engine call expects, so the
             // same flag can become a different number per mode.
-            iEncoding = 1;
+            int iEncoding = 1;
 
             //Let's figure out what we're doing here
             if (args.Length > 0)
@@ -392,8 +391,7 @@ namespace cmarcedit
                         {
                             try
                             {
-                                Encoding encode = System.Text.Encoding.GetEncoding(sEncoding);
-                                objW.UserDefined_Encoding = encode;
+                                objW.UserDefined_Encoding = System.Text.Encoding.GetEncoding(sEncoding);
                             }
                             catch
                             {
@@ -444,8 +442,7 @@ namespace cmarcedit
                     {
                         try
                         {
-                            Encoding encode = System.Text.Encoding.GetEncoding(sEncoding);
-                            objW.UserDefined_Encoding = encode;
+                            objW.UserDefined_Encoding = System.Text.Encoding.GetEncoding(sEncoding);
                         }
                         catch
                         {
@@ -475,8 +472,7 @@ namespace cmarcedit
                     {
                         try
                         {
-                            Encoding encode = System.Text.Encoding.GetEncoding(sEncoding);
-                            objW.UserDefined_Encoding = encode;
+                            objW.UserDefined_Encoding = System.Text.Encoding.GetEncoding(sEncoding);
                         }
                         catch
                         {
@@ -596,8 +592,7 @@ namespace cmarcedit
                 {
                     try
                     {
-                        Encoding encode = System.Text.Encoding.GetEncoding(sEncoding);
-                        objW.UserDefined_Encoding = encode;
+                        objW.UserDefined_Encoding = System.Text.Encoding.GetEncoding(sEncoding);
                     }
                     catch
                     {
@@ -942,12 +937,11 @@ namespace cmarcedit
 
                 if (!string.IsNullOrEmpty(sRules))
                 {
-                    int iReturn;
                     // The validator is told whether the source is binary or mnemonic, using the
                     // same five-digit test.
                     bool bIsMARC = IsMARC(sSource);
                     marcvalidator.Validator objM = new marcvalidator.Validator();
-                    iReturn = 0;
+                    int iReturn = 0;
                     string sResult = objM.Validate_Tags(sRules, sSource, bIsMARC, ref iReturn);
                     // The validator returns the path of its report. If no file exists at that
                     // path, nothing is copied and nothing is printed.
@@ -1008,7 +1002,6 @@ namespace cmarcedit
             }
             else if (sMode == "character")
             {
-                int iRecs = 0;
                 string sSaveFile = System.IO.Path.GetTempFileName();
 
                 // The comparison is plain text, so two different spellings of the same path are
@@ -1039,10 +1032,10 @@ namespace cmarcedit
                             break;
                     }
 
-                    retVal = objW.ReadMarc(ref sSource, ref sSaveFile, out iRecs, iEncoding);
+                    retVal = objW.ReadMarc(ref sSource, ref sSaveFile, out _, iEncoding);
                     if (retVal > 0)
                     {
-                        retVal = objW.ReadMnemonic(ref sSaveFile, ref sDest, out iRecs);
+                        retVal = objW.ReadMnemonic(ref sSaveFile, ref sDest, out _);
                         if (retVal > 0)
                         {
                             Console.WriteLine("Records have been processed.");
@@ -1073,7 +1066,7 @@ namespace cmarcedit
                             break;
                     }
 
-                    retVal = objW.ReadMnemonic(ref sSource, ref sDest, out iRecs, iEncoding);
+                    retVal = objW.ReadMnemonic(ref sSource, ref sDest, out _, iEncoding);
                     if (retVal > 0)
                     {
                         Console.WriteLine("Records have been processed.");
@@ -1191,11 +1184,10 @@ namespace cmarcedit
                      isMARC = true;
                      newData = System.IO.Path.GetTempFileName();
                      temp_file = System.IO.Path.GetTempFileName();
-                     int iErrors = 0;
                      // Code 4 is passed directly here without the remapping used by the break
                      // mode. If breaking returns no records, the original binary source is handed
                      // to the linker.
-                     retVal = objLinkEngine.ReadMarc(ref sSource, ref newData, out iErrors, 4);
+                     retVal = objLinkEngine.ReadMarc(ref sSource, ref newData, out _, 4);
                      if (retVal > 0)
                      {
                        sSource = newData;
@@ -1250,8 +1242,7 @@ namespace cmarcedit
                      if (!(sDest.ToLower().EndsWith(".mrk")))
                      {                       
                          //Convert back to mrc
-                         int vError = 0;
-                         retVal = objLinkEngine.ReadMnemonic(ref temp_file, ref sDest, out vError);                       
+                         retVal = objLinkEngine.ReadMnemonic(ref temp_file, ref sDest, out _);                       
                          File.Delete(temp_file);
                      }
                      else
@@ -1278,8 +1269,7 @@ namespace cmarcedit
                      {
                          temp_file = System.IO.Path.GetTempFileName();
                          File.Copy(sDest, temp_file, true);
-                         int bError = 0;
-                         retVal = objLinkEngine.ReadMnemonic(ref temp_file, ref sDest, out bError);
+                         retVal = objLinkEngine.ReadMnemonic(ref temp_file, ref sDest, out _);
                          try
                          {
                              File.Delete(temp_file);
@@ -1376,8 +1366,7 @@ namespace cmarcedit
         /// </summary>
         private static string UserDataPath()
         {
-            string sPath = "";
-            sPath = System.Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
+            string sPath = System.Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
 
             // The marcedit subfolder is only appended when the raw path lacks a trailing
             // separator. A path that already ends in one is used without it.
@@ -1408,10 +1397,9 @@ namespace cmarcedit
             }
 
  
-            string sLogPath = "";
             marcvalidator.Validator objM = new marcvalidator.Validator();
 
-            sLogPath = objM.ValidateMnemonic(sSource, bprint);
+            string sLogPath = objM.ValidateMnemonic(sSource, bprint);
             string sResult = "";
             if (bprint)
             {
@@ -1459,9 +1447,8 @@ namespace cmarcedit
             }
             else
             {
-                string sFile = "";
                 StreamReader objR = new StreamReader(sLogPath, System.Text.Encoding.GetEncoding(1252), false);
-                sFile = objR.ReadToEnd();
+                string sFile = objR.ReadToEnd();
                 objR.Close();
                 System.Console.WriteLine(sResult + sFile);
             }

@@ -68,8 +68,8 @@ namespace cmarcedit
             bool isBatch = false;
             bool bclean = false;
 
-            mengine60.mengine60 objW = new mengine60.mengine60();
-            objW.IsCOM = true;
+            mengine60.mengine60 objEngine = new mengine60.mengine60();
+            objEngine.IsCOM = true;
             
             int retVal = 0;
             int iRetVal = 0;
@@ -88,7 +88,7 @@ namespace cmarcedit
                 {
                     if (args[i] == "-pd")
                     {
-                        objW.PanicDump = true;
+                        objEngine.PanicDump = true;
                     }
                     else if (args[i] == "-validate")
                     {
@@ -347,16 +347,16 @@ namespace cmarcedit
 
                 if (isBatch)
                 {
-                    retVal = objW.BatchProcess(ref sSource, ref sDest, mengine60.mengine60.BATCH_FUNCTIONS.batchbreak, out iRetVal, false);
+                    retVal = objEngine.BatchProcess(ref sSource, ref sDest, mengine60.mengine60.BATCH_FUNCTIONS.batchbreak, out iRetVal, false);
 
                     dEnd = System.DateTime.Now;
 
                     if (retVal > 0)
                     {
                         sTime = dEnd.Subtract(dStart);
-                        if (objW.COMOutput != "")
+                        if (objEngine.COMOutput != "")
                         {
-                            Console.WriteLine(objW.COMOutput);
+                            Console.WriteLine(objEngine.COMOutput);
                         }
                         Console.WriteLine(retVal.ToString() + " files have been generated in " + sTime.TotalSeconds.ToString("0.000000") + " seconds.");
                     }
@@ -391,7 +391,7 @@ namespace cmarcedit
                         {
                             try
                             {
-                                objW.UserDefined_Encoding = System.Text.Encoding.GetEncoding(sEncoding);
+                                objEngine.UserDefined_Encoding = System.Text.Encoding.GetEncoding(sEncoding);
                             }
                             catch
                             {
@@ -402,7 +402,7 @@ namespace cmarcedit
                     }
 
 
-                    retVal = objW.ReadMarc(ref sSource, ref sDest, out iRetVal, iEncoding);
+                    retVal = objEngine.ReadMarc(ref sSource, ref sDest, out iRetVal, iEncoding);
                     dEnd = System.DateTime.Now;
 
                     // For single-file modes, a positive error number means failure, whatever the
@@ -415,9 +415,9 @@ namespace cmarcedit
                     else
                     {
                         sTime = dEnd.Subtract(dStart);
-                        if (objW.COMOutput != "")
+                        if (objEngine.COMOutput != "")
                         {
-                            Console.WriteLine(objW.COMOutput);
+                            Console.WriteLine(objEngine.COMOutput);
                         }
 
                         if (retVal > 0)
@@ -442,7 +442,7 @@ namespace cmarcedit
                     {
                         try
                         {
-                            objW.UserDefined_Encoding = System.Text.Encoding.GetEncoding(sEncoding);
+                            objEngine.UserDefined_Encoding = System.Text.Encoding.GetEncoding(sEncoding);
                         }
                         catch
                         {
@@ -452,7 +452,7 @@ namespace cmarcedit
                     }
 
                     
-                    retVal = objW.BatchProcess(ref sSource, ref sDest, mengine60.mengine60.BATCH_FUNCTIONS.batchxml, out iRetVal, false);
+                    retVal = objEngine.BatchProcess(ref sSource, ref sDest, mengine60.mengine60.BATCH_FUNCTIONS.batchxml, out iRetVal, false);
 
                     dEnd = System.DateTime.Now;
 
@@ -472,7 +472,7 @@ namespace cmarcedit
                     {
                         try
                         {
-                            objW.UserDefined_Encoding = System.Text.Encoding.GetEncoding(sEncoding);
+                            objEngine.UserDefined_Encoding = System.Text.Encoding.GetEncoding(sEncoding);
                         }
                         catch
                         {
@@ -482,7 +482,7 @@ namespace cmarcedit
                     }
 
 
-                    retVal = objW.ReadMARCXML(ref sSource, ref sDest, true, out iRetVal);
+                    retVal = objEngine.ReadMARCXML(ref sSource, ref sDest, true, out iRetVal);
 
                     dEnd = System.DateTime.Now;
                     if (iRetVal > 0)
@@ -492,9 +492,9 @@ namespace cmarcedit
                     else
                     {
                         sTime = dEnd.Subtract(dStart);
-                        if (objW.COMOutput != "")
+                        if (objEngine.COMOutput != "")
                         {
-                            Console.WriteLine(objW.COMOutput);
+                            Console.WriteLine(objEngine.COMOutput);
                         }
                         Console.WriteLine(retVal.ToString() + " records have been processed in " + sTime.TotalSeconds.ToString("0.000000") + " seconds.");
                     }
@@ -508,7 +508,7 @@ namespace cmarcedit
 
                 if (isBatch)
                 {
-                    retVal = objW.BatchProcess(ref sSource, ref sDest, ref sMXSLT, mengine60.mengine60.BATCH_FUNCTIONS.batchxml, out iRetVal, false);
+                    retVal = objEngine.BatchProcess(ref sSource, ref sDest, ref sMXSLT, mengine60.mengine60.BATCH_FUNCTIONS.batchxml, out iRetVal, false);
 
                     dEnd = System.DateTime.Now;
 
@@ -539,7 +539,7 @@ namespace cmarcedit
                             break;
                     }
 
-                    retVal = objW.ReadMARCXMLtoMARC(ref sSource, ref sDest, ref sMXSLT, false, out iRetVal, iEncoding);
+                    retVal = objEngine.ReadMARCXMLtoMARC(ref sSource, ref sDest, ref sMXSLT, false, out iRetVal, iEncoding);
 
                     dEnd = System.DateTime.Now;
                     if (iRetVal > 0)
@@ -556,7 +556,7 @@ namespace cmarcedit
             else if (sMode == "xml")
             {
                 dStart = System.DateTime.Now;
-                retVal = objW.ReadXMLtoXML(ref sSource, ref sDest, ref sXSLT, out iRetVal);
+                retVal = objEngine.ReadXMLtoXML(ref sSource, ref sDest, ref sXSLT, out iRetVal);
 
                 dEnd = System.DateTime.Now;
 
@@ -592,7 +592,7 @@ namespace cmarcedit
                 {
                     try
                     {
-                        objW.UserDefined_Encoding = System.Text.Encoding.GetEncoding(sEncoding);
+                        objEngine.UserDefined_Encoding = System.Text.Encoding.GetEncoding(sEncoding);
                     }
                     catch
                     {
@@ -671,13 +671,13 @@ namespace cmarcedit
                             // The counts are summed across files. iRetVal is overwritten each
                             // time, so the error check after the loop sees only the last file's
                             // error number.
-                            retVal += objW.ReadMARCtoXML(ref sCurrentFile, ref sDestFile, ref sXSLT, false, out iRetVal);
+                            retVal += objEngine.ReadMARCtoXML(ref sCurrentFile, ref sDestFile, ref sXSLT, false, out iRetVal);
                         }
                     }
                 }
                 else
                 {
-                    retVal = objW.ReadMARCtoXML(ref sSource, ref sDest, ref sXSLT, false, out iRetVal);
+                    retVal = objEngine.ReadMARCtoXML(ref sSource, ref sDest, ref sXSLT, false, out iRetVal);
                 }
                 
                 dEnd = System.DateTime.Now;
@@ -769,13 +769,13 @@ namespace cmarcedit
                             // Output is written as .mrc into the same processed_files subfolder,
                             // named after the input's base name.
                             string sDestFile = sSource + "processed_files" + sDelim + System.IO.Path.GetFileNameWithoutExtension(f) + ".mrc";
-                            retVal += objW.ReadXMLtoMARC(ref sCurrentFile, ref sDestFile, ref sXSLT, ref sMXSLT, false, out iRetVal, iEncoding);
+                            retVal += objEngine.ReadXMLtoMARC(ref sCurrentFile, ref sDestFile, ref sXSLT, ref sMXSLT, false, out iRetVal, iEncoding);
                         }
                     }                    
                 }
                 else
                 {
-                    retVal = objW.ReadXMLtoMARC(ref sSource, ref sDest, ref sXSLT, ref sMXSLT, false, out iRetVal, iEncoding);
+                    retVal = objEngine.ReadXMLtoMARC(ref sSource, ref sDest, ref sXSLT, ref sMXSLT, false, out iRetVal, iEncoding);
 
                 }
 
@@ -799,7 +799,7 @@ namespace cmarcedit
 
                 if (isBatch)
                 {
-                    retVal = objW.BatchProcess(ref sSource, ref sDest, mengine60.mengine60.BATCH_FUNCTIONS.batchmake, out iRetVal, false);
+                    retVal = objEngine.BatchProcess(ref sSource, ref sDest, mengine60.mengine60.BATCH_FUNCTIONS.batchmake, out iRetVal, false);
 
                     dEnd = System.DateTime.Now;
 
@@ -829,7 +829,7 @@ namespace cmarcedit
                             break;
                     }
 
-                    retVal = objW.ReadMnemonic(ref sSource, ref sDest, out iRetVal, iEncoding);
+                    retVal = objEngine.ReadMnemonic(ref sSource, ref sDest, out iRetVal, iEncoding);
                     dEnd = System.DateTime.Now;
 
                     if (iRetVal > 0)
@@ -852,7 +852,7 @@ namespace cmarcedit
                 Console.WriteLine("Source: " + sSource + "\nDest: " + sDest + "\nrecords: " +
                     recordcount.ToString());
 
-                retVal = objW.Split_MARCFile(ref sSource, ref sDest, recordcount);
+                retVal = objEngine.Split_MARCFile(ref sSource, ref sDest, recordcount);
                 dEnd = System.DateTime.Now;
 
                 sTime = dEnd.Subtract(dStart);
@@ -869,7 +869,7 @@ namespace cmarcedit
                 // The engine's join call takes a '|'-separated list, while users pass
                 // ';'-separated paths.
                 sSource = sSource.Replace(";", "|");
-                objW.Join_MARCFile(ref sSource, ref sDest);
+                objEngine.Join_MARCFile(ref sSource, ref sDest);
 
                 dEnd = System.DateTime.Now;
                 sTime = dEnd.Subtract(dStart);
@@ -1032,10 +1032,10 @@ namespace cmarcedit
                             break;
                     }
 
-                    retVal = objW.ReadMarc(ref sSource, ref sSaveFile, out _, iEncoding);
+                    retVal = objEngine.ReadMarc(ref sSource, ref sSaveFile, out _, iEncoding);
                     if (retVal > 0)
                     {
-                        retVal = objW.ReadMnemonic(ref sSaveFile, ref sDest, out _);
+                        retVal = objEngine.ReadMnemonic(ref sSaveFile, ref sDest, out _);
                         if (retVal > 0)
                         {
                             Console.WriteLine("Records have been processed.");
@@ -1066,7 +1066,7 @@ namespace cmarcedit
                             break;
                     }
 
-                    retVal = objW.ReadMnemonic(ref sSource, ref sDest, out _, iEncoding);
+                    retVal = objEngine.ReadMnemonic(ref sSource, ref sDest, out _, iEncoding);
                     if (retVal > 0)
                     {
                         Console.WriteLine("Records have been processed.");

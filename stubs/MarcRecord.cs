@@ -24,7 +24,7 @@ namespace mengine60
         /// <summary>Each subfield as its code and its value.</summary>
         public IEnumerable<KeyValuePair<char, string>> Subfields()
         {
-            foreach (string s in Encoding.UTF8.GetString(Data).Split('\x1F').Skip(1).Where(s => s.Length > 0))
+            foreach (string s in Encoding.UTF8.GetString(Data).Split((char)MarcRecord.SubfieldDelimiter).Skip(1).Where(s => s.Length > 0))
             {
                 yield return new KeyValuePair<char, string>(s[0], s.Substring(1));
             }
@@ -366,7 +366,7 @@ namespace mengine60
                     else if (e.Name.LocalName == "datafield")
                     {
                         string value = ((string)e.Attribute("ind1") ?? " ").PadRight(1).Substring(0, 1) + ((string)e.Attribute("ind2") ?? " ").PadRight(1).Substring(0, 1)
-                            + string.Concat(e.Elements().Where(s => s.Name.LocalName == "subfield").Select(s => "\x1F" + (string)s.Attribute("code") + s.Value));
+                            + string.Concat(e.Elements().Where(s => s.Name.LocalName == "subfield").Select(s => (char)SubfieldDelimiter + (string)s.Attribute("code") + s.Value));
                         rec.Fields.Add(new MarcField { Tag = tag, Data = Encoding.UTF8.GetBytes(value) });
                     }
                 }

@@ -74,7 +74,7 @@ namespace meedit60
                     }
                     foreach (string uri in uris.Where(u => u != null && !f.Subfields().Contains(new KeyValuePair<char, string>('0', u))))
                     {
-                        f.Data = f.Data.Concat(Encoding.UTF8.GetBytes("\x1F" + "0" + uri)).ToArray();
+                        f.Data = f.Data.Concat(Encoding.UTF8.GetBytes((char)MarcRecord.SubfieldDelimiter + "0" + uri)).ToArray();
                     }
                 }
                 if (settings["OCLCWORKID"] is true)
@@ -108,7 +108,7 @@ namespace meedit60
                 return;
             }
             int at = rec.Fields.FindLastIndex(x => string.CompareOrdinal(x.Tag, "758") <= 0) + 1;
-            rec.Fields.Insert(at, new MarcField { Tag = "758", Data = Encoding.UTF8.GetBytes("  \x1F" + "1" + uri) });
+            rec.Fields.Insert(at, new MarcField { Tag = "758", Data = Encoding.UTF8.GetBytes("  " + (char)MarcRecord.SubfieldDelimiter + "1" + uri) });
         }
     }
 }

@@ -29,7 +29,7 @@ namespace taskhost
             if (binary)
             {
                 text = Path.GetTempFileName();
-                engine.ReadMarc(ref sSource, ref text, out int err, 1);
+                engine.ReadMarc(ref sSource, ref text, out _, 1);
             }
             string[] lines = File.ReadAllLines(text);
             int replaced = 0;
@@ -48,7 +48,7 @@ namespace taskhost
             File.WriteAllLines(binary ? text : sDest, lines);
             if (binary)
             {
-                engine.ReadMnemonic(ref text, ref sDest, out int err);
+                engine.ReadMnemonic(ref text, ref sDest, out _);
                 File.Delete(text);
             }
             File.WriteAllText(sReport, lines.Count(l => l.StartsWith("=LDR")) + " records read, " + replaced + " replacements made.");
